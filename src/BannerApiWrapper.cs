@@ -7,6 +7,8 @@ namespace Zallelia.Dbtool.Client
 
     using UnityEngine;
 
+    using DownloadStates = Banner.DownloadStates;
+
     /// <summary>
     /// Driven by polling. The owner calls TryUpdateBanners every frame, and each call moves a small
     /// state machine through fetching the config, downloading images, loading sprites and

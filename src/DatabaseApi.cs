@@ -8,8 +8,8 @@ using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Zallelia.Json;
-using Zallelia.Json.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
@@ -108,7 +108,7 @@ namespace Zallelia.Dbtool.Client
                 File.WriteAllText(banner.VersionPath, banner.Version.ToString());
 
                 ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) { return sslPolicyErrors == SslPolicyErrors.None; };
-                banner.DownloadState = Banner.DownloadStates.Required;
+                banner.DownloadState = Banner.DownloadStates.Downloading;
                 var www = new WWW(banner.BannerUrl); 
                 
                 yield return StartCoroutine(DownloadWWW(www, banner.ImagePath));
@@ -369,7 +369,7 @@ namespace Zallelia.Dbtool.Client
 
     public class Banner
     {
-        public enum DownloadStates { Required, Successful, Failed }
+        public enum DownloadStates { Downloading, Required = Downloading, Successful, Failed }
 
         internal BannerApi BannerApi;
 
