@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using UnityEngine;
@@ -18,8 +19,11 @@ public abstract class HostTest : IDisposable
     protected static readonly string Root = Path.Combine(Path.GetTempPath(), "BannerTests");
     protected static readonly string Persistent = Path.Combine(Root, "AppData", "Local", "Company", "Product");
 
+    private static readonly string DataFile = Path.Combine(Root, "Service", "banners.json");
+
     private readonly StringWriter log = new StringWriter();
     private readonly TextWriter console = Console.Out;
+    private HttpListener service;
 
     protected HostTest()
     {
@@ -45,10 +49,67 @@ public abstract class HostTest : IDisposable
         get { return log.ToString(); }
     }
 
+    /// What the banner service logged of the statistics it was sent.
+    protected static string Statistics
+    {
+        get
+        {
+            var file = Path.Combine(Root, "Service", "statistics.log");
+            return File.Exists(file) ? File.ReadAllText(file) : string.Empty;
+        }
+    }
+
     public void Dispose()
     {
         Console.SetOut(console);
         EngineLoop.Clear();
+        service?.Close();
+    }
+
+    /// The service's banners: one for each id, with the transparent placeholder after the first.
+    protected static string Banners(params string[] ids)
+    {
+        var banners = ids.Select(id => "{\"BannerId\": \"" + id + "\", \"AdvertisingLink\": \"https://example.com/" + id + "\", \"Version\": 1}").ToList();
+        banners.Insert(1, "{\"BannerId\": \"dae48278-181c-4277-918f-2c0768fa1f27\", \"Version\": 1}");
+        return "[" + string.Join(",", banners) + "]";
+    }
+
+    protected static void WriteData(string json)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(DataFile));
+        File.WriteAllText(DataFile, json);
+    }
+
+    protected void StartService()
+    {
+        service = BannerService.Start(Port, DataFile);
+    }
+
+    protected void StopService()
+    {
+        service.Close();
+    }
+
+    /// The scene as the example builds it, with short fades and retries.
+    protected static BannerSystem StartScene()
+    {
+        var system = ExampleHost.BuildScene();
+        system.fadeTime = 0.2f;
+        system.retryInterval = 0.3f;
+        return system;
+    }
+
+    /// Whether the slots show these banners, in this order, faded in.
+    protected static bool Shown(BannerSystem system, params string[] ids)
+    {
+        var wrapper = system.GetComponent<BannerApiWrapper>();
+        return system.bannerSlots.Select(slot => slot.banner?.BannerId).SequenceEqual(ids)
+            && system.bannerSlots.All(slot => Picture(slot) == wrapper.GetImage(slot.banner.ImagePath)?.texture && Alpha(slot) == 1f);
+    }
+
+    protected static int Count(string text, string part)
+    {
+        return text.Split(part).Length - 1;
     }
 
     /// Runs frames in real time until done, and fails after ten seconds.
