@@ -42,7 +42,7 @@ public abstract class HostTest : IDisposable
         Console.SetOut(TextWriter.Synchronized(log));
     }
 
-    protected int Port { get; }
+    private int Port { get; }
 
     protected string Log
     {
