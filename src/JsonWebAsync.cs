@@ -8,7 +8,7 @@ namespace Zallelia.Dbtool.Client
     /// </summary>
     public class JsonWebAsync
     {
-        public RequestState requestState = new RequestState();
+        public RequestState requestState;
 
         /// Leaves the response in requestState.webResponse, or leaves that null with errorMessage
         /// set when the request fails.
