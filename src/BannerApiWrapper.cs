@@ -272,6 +272,7 @@ namespace Zallelia.Dbtool.Client
 
                             //Destroy removed textures to invalidate ImageViews otherwise you might use destroyed textures
                             //after the update has happened. 
+                            Destroy(textures[removedPath].texture);
                             Destroy(textures[removedPath]);
                             textures.Remove(removedPath);
 
@@ -491,12 +492,14 @@ namespace Zallelia.Dbtool.Client
 
         /// <summary>
         /// Positional comparison: the same ids in another order count as a change, and a Version
-        /// that is higher or lower both differ. Only the first BannerCount entries are compared.
+        /// that is higher or lower both differ, as does another BannerUrl (e.g. at another size).
+        /// Only the first BannerCount entries are compared, so a banner dropped for want of its
+        /// image counts as a change and is tried again.
         /// </summary>
         private bool ConfigChanged(Banner[] newBanners)
         {
 
-            if (banners.Length != newBanners.Length) return true;
+            if (BannerCount != newBanners.Length) return true;
 
             for (int i = 0; i < BannerCount; i++)
             {
@@ -504,7 +507,7 @@ namespace Zallelia.Dbtool.Client
                 var oldBanner = banners[i];
                 var newBanner = newBanners[i];
 
-                if (oldBanner.BannerId != newBanner.BannerId || oldBanner.Version != newBanner.Version) return true;
+                if (oldBanner.BannerId != newBanner.BannerId || oldBanner.Version != newBanner.Version || oldBanner.BannerUrl != newBanner.BannerUrl) return true;
 
             }
 
@@ -522,9 +525,9 @@ namespace Zallelia.Dbtool.Client
         }
 
         /// <summary>
-        /// changedPaths gets the images of new banners that are new by id or have a higher Version.
-        /// removedPaths gets the images of old banners that are no longer listed or whose listed
-        /// Version is lower.
+        /// changedPaths gets the images of new banners that are new by id or have a higher Version
+        /// or another image. removedPaths gets the images of old banners that are no longer listed
+        /// or whose listed Version is lower or image is another.
         /// </summary>
         private void UpdateTextures()
         {
@@ -561,7 +564,7 @@ namespace Zallelia.Dbtool.Client
             for (int i = 0; i < banners.Length; i++)
             {
 
-                if (bannerId == banners[i].BannerId) return i;
+                if (banners[i] != null && bannerId == banners[i].BannerId) return i;
 
             }
 
@@ -571,7 +574,7 @@ namespace Zallelia.Dbtool.Client
 
         /// <summary>
         /// Adds the ImagePath of every banner in to that has no id match in from, or whose match
-        /// has a lower Version.
+        /// has a lower Version or another ImagePath. Null entries are skipped.
         /// </summary>
         private void GetChangedPaths(Banner[] from, Banner[] to, ref List<string> result)
         {
@@ -584,12 +587,14 @@ namespace Zallelia.Dbtool.Client
                 var toBanner = to[i];
                 Banner matchingBanner = null;
 
+                if (toBanner == null) continue;
+
                 for (int j = 0; j < from.Length; j++)
                 {
 
                     var fromBanner = from[j];
 
-                    if (fromBanner.BannerId == toBanner.BannerId)
+                    if (fromBanner != null && fromBanner.BannerId == toBanner.BannerId)
                     {
 
                         matchingBanner = fromBanner;
@@ -599,7 +604,7 @@ namespace Zallelia.Dbtool.Client
 
                 }
 
-                if (matchingBanner == null || matchingBanner.Version < toBanner.Version)
+                if (matchingBanner == null || matchingBanner.Version < toBanner.Version || matchingBanner.ImagePath != toBanner.ImagePath)
                 {
 
                     result.Add(toBanner.ImagePath);
@@ -689,7 +694,8 @@ namespace Zallelia.Dbtool.Client
         /// <summary>
         /// Swaps each banner into the slot it held in the published array, so unchanged banners
         /// don't jump. Published [A,B,C] and new [C,A,D] give [A,D,C], with D taking the slot B
-        /// left. It stops at the first null, so nulls must already be at the back.
+        /// left. It stops at the first null, so nulls must already be at the back, and a banner whose
+        /// old slot is past the end or empty stays where it is.
         /// </summary>
         private void PreserveBannerPositions()
         {
@@ -703,7 +709,7 @@ namespace Zallelia.Dbtool.Client
 
                 var bannerIndex = FindBannerIndex(banner.BannerId);
 
-                if (bannerIndex < 0) continue;
+                if (bannerIndex < 0 || bannerIndex >= tempBanners.Length || tempBanners[bannerIndex] == null) continue;
 
                 tempBanners[i] = tempBanners[bannerIndex];
                 tempBanners[bannerIndex] = banner;

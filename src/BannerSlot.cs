@@ -45,9 +45,10 @@ namespace Zallelia.Dbtool.Client
       if (currentFadeTime > 0)
       {
         var col = GetImageColor();
-        // Progress runs from 0 to 1 as the remaining time falls; with FadeTime 2 and 0.5 s left,
-        // alpha is three quarters of the way to the target.
-        col.a = Mathf.Lerp(sourceAlpha, targetAlpha, 1.0f - (currentFadeTime / FadeTime));
+        // Progress runs from 0 to 1 as the remaining time falls, over the duration Fade scaled by
+        // the alpha distance; with FadeTime 2, a full fade and 0.5 s left, alpha is three quarters
+        // of the way to the target.
+        col.a = Mathf.Lerp(sourceAlpha, targetAlpha, 1.0f - (currentFadeTime / (FadeTime * Mathf.Abs(targetAlpha - sourceAlpha))));
         SetImageColor(col);
         return;
       }

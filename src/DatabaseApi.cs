@@ -105,8 +105,6 @@ namespace Zallelia.Dbtool.Client
             
             if (!File.Exists(banner.ImagePath) || File.ReadAllText(banner.VersionPath) != banner.Version.ToString())
             {
-                File.WriteAllText(banner.VersionPath, banner.Version.ToString());
-
                 ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) { return sslPolicyErrors == SslPolicyErrors.None; };
                 banner.DownloadState = Banner.DownloadStates.Downloading;
                 var www = new WWW(banner.BannerUrl); 
@@ -120,6 +118,7 @@ namespace Zallelia.Dbtool.Client
                 }
                 else
                 {
+                    File.WriteAllText(banner.VersionPath, banner.Version.ToString());
                     banner.DownloadState = Banner.DownloadStates.Successful;
                 }
             }
@@ -333,6 +332,8 @@ namespace Zallelia.Dbtool.Client
         private static IEnumerator DownloadWWW(WWW www, string path)
         {
             yield return www;
+
+            if (!string.IsNullOrEmpty(www.error)) yield break;
 
             try
             {

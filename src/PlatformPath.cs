@@ -23,7 +23,7 @@ namespace Zallelia.Dbtool.Client
         public static string CompanyName
         {
 
-            get { return Application.companyName; }
+            get { return _companyName ?? Application.companyName; }
             set { _companyName = value; }
 
         }
@@ -31,7 +31,7 @@ namespace Zallelia.Dbtool.Client
         public static string ProductName
         {
 
-            get { return Application.productName; }
+            get { return _productName ?? Application.productName; }
             set { _productName = value; }
 
         }

@@ -54,6 +54,26 @@ public class BannerTests : HostTest
     }
 
     [Fact]
+    public void RefreshDropsBannersWhoseImagesFailAndFillsTheGapsLater()
+    {
+        WriteData(Banners("A", "B", "C"));
+        StartService();
+        var system = StartScene();
+        system.updateInterval = 0.3f;
+        RunUntil(() => Shown(system, "A", "B", "C"));
+        var wrapper = system.GetComponent<BannerApiWrapper>();
+
+        WriteData(WithLostImage(WithLostImage(Banners("C", "F", "G"), "F"), "G"));
+        RunUntil(() => Shown(system, "C") && wrapper.BannerCount == 1);
+
+        WriteData(Banners("C", "H", "I"));
+        RunUntil(() => Shown(system, "C", "H", "I"));
+
+        WriteData(Banners("I"));
+        RunUntil(() => Shown(system, "I") && wrapper.BannerCount == 1);
+    }
+
+    [Fact]
     public void ConfigRequestThatFailsOrIsNoBannerJsonIsRetried()
     {
         var system = StartScene();
@@ -86,6 +106,13 @@ public class BannerTests : HostTest
         EngineLoop.RunFrame(0.02f);
         AssertLayout(system, 334, 156, 855f, 511f, 167f);
         RunUntil(() => Log.Contains("\"BannerWidth\":334,\"BannerHeight\":156"));
+        RunUntil(() => Shown(system, "A", "B", "C") && system.bannerSlots.All(slot => Picture(slot).width == 334));
+    }
+
+    /// Gives the banner an image URL that the service answers with Not Found.
+    private static string WithLostImage(string banners, string id)
+    {
+        return banners.Replace("\"" + id + "\",", "\"" + id + "\", \"BannerUrl\": \"http://banner-service.example/lost/" + id + ".png\",");
     }
 
     /// The panel holds three banners with 10 between them; each slot is placed by its centre.

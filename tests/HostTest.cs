@@ -29,6 +29,7 @@ public abstract class HostTest : IDisposable
     {
         Application.companyName = "Company";
         Application.productName = "Product";
+        PlatformPath.CompanyName = PlatformPath.ProductName = null;
         Application.dataPath = Path.Combine(Root, "Games", "Game", "Game_Data");
         Application.persistentDataPath = Path.Combine(Root, "AppData", "LocalLow", "Company", "Product");
         Application.platform = RuntimePlatform.WindowsPlayer;
@@ -99,12 +100,13 @@ public abstract class HostTest : IDisposable
         return system;
     }
 
-    /// Whether the slots show these banners, in this order, faded in.
+    /// Whether the first slots show these banners, in this order, faded in.
     protected static bool Shown(BannerSystem system, params string[] ids)
     {
         var wrapper = system.GetComponent<BannerApiWrapper>();
-        return system.bannerSlots.Select(slot => slot.banner?.BannerId).SequenceEqual(ids)
-            && system.bannerSlots.All(slot => Picture(slot) == wrapper.GetImage(slot.banner.ImagePath)?.texture && Alpha(slot) == 1f);
+        var slots = system.bannerSlots.Take(ids.Length).ToList();
+        return slots.Select(slot => slot.banner?.BannerId).SequenceEqual(ids)
+            && slots.All(slot => Picture(slot) == wrapper.GetImage(slot.banner.ImagePath)?.texture && Alpha(slot) == 1f);
     }
 
     protected static int Count(string text, string part)

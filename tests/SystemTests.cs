@@ -39,6 +39,9 @@ public class SystemTests : HostTest
         Assert.Equal("/Users/u/Library/Application Support/Company/Product", PersistentPath(RuntimePlatform.OSXPlayer, "/Users/u/Library/Caches/Company/Product"));
         Assert.Equal("/home/u/.config/unity3d/Company/Product", PersistentPath(RuntimePlatform.LinuxPlayer, "/home/u/.config/unity3d/Company/Product"));
         Assert.Equal("/Users/u/AppData/Local/Company/Product", PersistentPath(RuntimePlatform.WindowsPlayer, "/Users/u/AppData/Roaming/Company/Product"));
+        PlatformPath.CompanyName = "Studio";
+        PlatformPath.ProductName = "Game";
+        Assert.Equal("/Users/u/AppData/Local/Studio/Game", PersistentPath(RuntimePlatform.WindowsPlayer, "/Users/u/AppData/Roaming/Company/Product"));
         ForgetPersistentPath();
     }
 

@@ -82,7 +82,8 @@ public static class BannerService
     }
 
     /// The first NumberOfBanners banners of the data file, and the transparent placeholder
-    /// banner where it stands, each with the URL of its image at the asked size.
+    /// banner where it stands, each with the URL of its image at the asked size unless the data
+    /// file gives it one.
     private static JsonArray GetBanners(JsonNode request, JsonArray banners, string host)
     {
         var count = (int)request["NumberOfBanners"];
@@ -94,7 +95,7 @@ public static class BannerService
             if (id != TransparentBannerId && count-- <= 0) continue;
 
             var answer = banner.DeepClone();
-            answer["BannerUrl"] = host + "/banners/" + id + "/" + banner["Version"] + "/" + size + ".png";
+            if (answer["BannerUrl"] == null) answer["BannerUrl"] = host + "/banners/" + id + "/" + banner["Version"] + "/" + size + ".png";
             result.Add(answer);
         }
 
