@@ -33,11 +33,7 @@ public class BannerTests : HostTest
     [Fact]
     public void RefreshDownloadsOnlyNewImagesAndKeepsStayingBannersInTheirSlots()
     {
-        WriteData(Banners("A", "B", "C"));
-        StartService();
-        var system = StartScene();
-        system.updateInterval = 0.3f;
-        RunUntil(() => Shown(system, "A", "B", "C"));
+        var system = ShowRefreshing();
         var wrapper = system.GetComponent<BannerApiWrapper>();
         var spriteOfA = wrapper.GetImage(system.bannerSlots[0].banner.ImagePath);
         var pathOfB = system.bannerSlots[1].banner.ImagePath;
@@ -56,11 +52,7 @@ public class BannerTests : HostTest
     [Fact]
     public void RefreshDropsBannersWhoseImagesFailAndFillsTheGapsLater()
     {
-        WriteData(Banners("A", "B", "C"));
-        StartService();
-        var system = StartScene();
-        system.updateInterval = 0.3f;
-        RunUntil(() => Shown(system, "A", "B", "C"));
+        var system = ShowRefreshing();
         var wrapper = system.GetComponent<BannerApiWrapper>();
 
         WriteData(WithLostImage(WithLostImage(Banners("C", "F", "G"), "F"), "G"));
@@ -107,6 +99,17 @@ public class BannerTests : HostTest
         AssertLayout(system, 334, 156, 855f, 511f, 167f);
         RunUntil(() => Log.Contains("\"BannerWidth\":334,\"BannerHeight\":156"));
         RunUntil(() => Shown(system, "A", "B", "C") && system.bannerSlots.All(slot => Picture(slot).width == 334));
+    }
+
+    /// A scene that shows A, B and C and asks for the config again every 0.3 s.
+    private BannerSystem ShowRefreshing()
+    {
+        WriteData(Banners("A", "B", "C"));
+        StartService();
+        var system = StartScene();
+        system.updateInterval = 0.3f;
+        RunUntil(() => Shown(system, "A", "B", "C"));
+        return system;
     }
 
     /// Gives the banner an image URL that the service answers with Not Found.
