@@ -244,8 +244,7 @@ namespace Zallelia.Dbtool.Client
 
     private static BannerApiWrapper.Platforms GetCurrentPlatform()
     {
-      var currentPlatform = BannerApiWrapper.Platforms.iOSAppStore;
-      return currentPlatform;
+      return BannerApiWrapper.Platforms.iOSAppStore;
     }
   }
 }
