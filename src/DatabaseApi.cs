@@ -304,14 +304,13 @@ namespace Zallelia.Dbtool.Client
             var md5 = MD5.Create();
             var buffer = md5.ComputeHash(Encoding.UTF8.GetBytes(str));
 
-            var bufferSize = buffer.Length;
-            var sb = "";
-            for (var i = 0; i < bufferSize; i++)
+            var hash = "";
+            for (var i = 0; i < buffer.Length; i++)
             {
-                sb += buffer[i].ToString("x2");
+                hash += buffer[i].ToString("x2");
             }
 
-            return sb;
+            return hash;
         }
         
 
