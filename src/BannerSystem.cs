@@ -195,17 +195,17 @@ namespace Zallelia.Dbtool.Client
       // Adjust Size of Panel for Banners
       panelRect.sizeDelta = new Vector2(width, imageHeight);
 
-      var screenX = imageWidth / 2f;
-      var screenY = imageHeight / 2f;
+      var halfWidth = imageWidth / 2f;
+      var halfHeight = imageHeight / 2f;
       // Positions are slot centres measured from the panel's left edge; with Right alignment the
       // first slot sits at the far end and later ones move left.
-      var posX = alignment == Alignment.Right ? width - screenX : screenX;
+      var posX = alignment == Alignment.Right ? width - halfWidth : halfWidth;
       // Assumes the slots have RectTransforms and at least BannerCount of them.
       for (int i = 0; i < wrapper.BannerCount; i++)
       {
         var slot = bannerSlots[i];
         var rectTransform = slot.gameObject.GetComponent<RectTransform>();
-        rectTransform.anchoredPosition = new Vector2(posX, screenY);
+        rectTransform.anchoredPosition = new Vector2(posX, halfHeight);
         rectTransform.sizeDelta = new Vector2(imageWidth, imageHeight);
 
         if (alignment == Alignment.Right)
