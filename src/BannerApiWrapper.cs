@@ -574,7 +574,7 @@ namespace Zallelia.Dbtool.Client
 
         /// <summary>
         /// Adds the ImagePath of every banner in to that has no id match in from, or whose match
-        /// has a lower Version or another ImagePath. Null entries are skipped.
+        /// has a lower Version or another BannerUrl. Null entries are skipped.
         /// </summary>
         private void GetChangedPaths(Banner[] from, Banner[] to, ref List<string> result)
         {
@@ -604,7 +604,7 @@ namespace Zallelia.Dbtool.Client
 
                 }
 
-                if (matchingBanner == null || matchingBanner.Version < toBanner.Version || matchingBanner.ImagePath != toBanner.ImagePath)
+                if (matchingBanner == null || matchingBanner.Version < toBanner.Version || matchingBanner.BannerUrl != toBanner.BannerUrl)
                 {
 
                     result.Add(toBanner.ImagePath);
